@@ -152,7 +152,7 @@ namespace Interface_Actualiza_Inventario
                                     conM.Open();
                                     try
                                     {
-                                        insertInv = "  INSERT INTO Actualiza_Inventario (sku, cantidad)";
+                                        insertInv = "  INSERT INTO actualiza_inventario (sku, cantidad)";
                                         insertInv += "\tVALUES ";
                                         insertInv += "(@sku, @cantidad);";
                                         log.Add(insertInv);
@@ -222,9 +222,7 @@ namespace Interface_Actualiza_Inventario
                             while (rdro.Read())
                             {
                                 artprod[j] = rdro.GetString(0).ToString();
-                                // Only exactly zero counts as out of stock; a negative quantity
-                                // such as -3 is still marked instock.
-                                arstock_status[j] = (ardisp[m] == 0) ? "outofstock" : "instock";
+                                arstock_status[j] = (ardisp[m] > 0) ? "instock" : "outofstock";
                                 ardisp2[j] = ardisp[m];
                                 j++;
                             }
