@@ -36,7 +36,12 @@ INSERT INTO ArtDisponible VALUES ('BU1032', 'AMSPS', 'AMS', 2.5), ('PC1035', 'AM
         erp.StandardOutput.ReadLine();
     }
 
-    public void Dispose() => erp.Kill();
+    public void Dispose()
+    {
+        erp.Kill();
+        erp.WaitForExit();
+        Directory.Delete(dir, true);
+    }
 
     static string Exec(string sql)
     {
