@@ -76,7 +76,7 @@ void Serve(TcpClient client)
 
 void Send(Stream stream, byte[] data)
 {
-    for (int at = 0, id = 1; at == 0 || at < data.Length; at += 4088, id++)
+    for (int at = 0, id = 1; at < data.Length; at += 4088, id++)
     {
         int size = Math.Min(4088, data.Length - at);
         bool last = at + size >= data.Length;
