@@ -50,13 +50,12 @@ void Serve(TcpClient client)
                 Done(reply, 0, 0);
             }
             else if (type == 0x01)
-                Batch(reply, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)));
+                Batch(reply, Encoding.Unicode.GetString(message.AsSpan(BitConverter.ToInt32(message, 0))));
             else
                 continue;
             Send(stream, reply.ToArray());
         }
     }
-    catch (EndOfStreamException) { }
     catch (IOException) { }
 }
 
