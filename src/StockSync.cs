@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using MySql.Data.MySqlClient;
 using System.Data.SqlClient;
 
@@ -36,14 +37,11 @@ namespace Interface_Actualiza_Inventario
             string sArticulo;
             double dDisponible;
             string insertInv;
-            // Fixed capacity: more than 2000 rows in actualiza_inventario, or more than 10000
-            // matching products, throws IndexOutOfRangeException and ends the run before any shop
-            // update.
-            string[] arsku = new String[2000];
-            double[] ardisp = new double[2000];
-            string[] artprod = new String[10000];
-            string[] arstock_status = new String[10000];
-            double[] ardisp2 = new double[10000];
+            List<string> arsku = new List<string>();
+            List<double> ardisp = new List<double>();
+            List<string> artprod = new List<string>();
+            List<string> arstock_status = new List<string>();
+            List<double> ardisp2 = new List<double>();
 
             //PARAMETROS CONEXIÓN MYSQL
             string conxM = "server=" + sServidorM + "; uid=" + sUsuarioM + ";pwd=" + sContraseniaM + ";database=" + sCatalogoM+ "; port="+ sPuertoM.ToString();
@@ -62,15 +60,13 @@ namespace Interface_Actualiza_Inventario
                     conM.Open();
                     log.Add("Conexión a MySql");
                 }
-                // Only MySqlException is caught here, so a SQL Server failure escapes Main as an
-                // unhandled exception.
                 using (conS = new SqlConnection(conxS))
                 {
                     conS.Open();
                     log.Add("Conexión a Sql Server");
                 }
             }
-            catch (MySqlException ex)
+            catch (System.Data.Common.DbException ex)
             {
                 log.Add("Error " + ex.Source + ", Descripción " + ex.Message);
                 return;
@@ -194,9 +190,9 @@ namespace Interface_Actualiza_Inventario
                 {
                     while (rdro.Read())
                     {
-                        arsku[i] = rdro.GetString(0);
+                        arsku.Add(rdro.GetString(0));
                         // GetDouble requires the cantidad column to be readable as a double.
-                        ardisp[i] = rdro.GetDouble(1);
+                        ardisp.Add(rdro.GetDouble(1));
                         i++;
                     }
                 }
@@ -221,9 +217,9 @@ namespace Interface_Actualiza_Inventario
                             // match gets its own entry with the same quantity.
                             while (rdro.Read())
                             {
-                                artprod[j] = rdro.GetString(0).ToString();
-                                arstock_status[j] = (ardisp[m] > 0) ? "instock" : "outofstock";
-                                ardisp2[j] = ardisp[m];
+                                artprod.Add(rdro.GetString(0).ToString());
+                                arstock_status.Add((ardisp[m] > 0) ? "instock" : "outofstock");
+                                ardisp2.Add(ardisp[m]);
                                 j++;
                             }
                         }

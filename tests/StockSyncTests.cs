@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Data.SqlClient;
 using System.Linq;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -91,6 +92,22 @@ INSERT INTO ArtDisponible VALUES ('BU1032', 'AMSPS', 'AMS', 2.5), ('PC1035', 'AM
         Assert.Equal("BU1032=2.5 PC1035=-3", Exec(Staged));
         Assert.Equal("10:2.5:instock:2.5:instock 11:2.5:instock:2.5:instock 12:-3:outofstock:-3:outofstock " +
                      "13:1:instock:1:instock 14:1:instock:1:instock", Exec(Products));
+    }
+
+    [Fact]
+    public void SyncHasNoCapOnArticlesOrProducts()
+    {
+        using (var erpSql = new SqlConnection($"Data Source=127.0.0.1,{ErpPort};User Id=sa;Password=erp"))
+        {
+            erpSql.Open();
+            new SqlCommand("INSERT INTO titles WITH RECURSIVE n(k) AS (SELECT 1 UNION ALL SELECT k + 1 FROM n WHERE k < 2001) " +
+                           "SELECT 'X' || k, 1 FROM n", erpSql).ExecuteNonQuery();
+        }
+        Exec("INSERT INTO wp_wc_product_meta_lookup (product_id, sku) SELECT seq, 'BU1032' FROM seq_100_to_10100");
+        var log = Run("0", "");
+        Assert.Contains(" - 2005 registo(s) insertados\n", log);
+        Assert.Contains(" - 10005 registo(s) actualizados\n", log);
+        Assert.Equal("10003", Exec("SELECT COUNT(*) FROM wp_wc_product_meta_lookup WHERE stock_quantity = 5 AND stock_status = 'instock'"));
     }
 
     [Fact]
