@@ -217,7 +217,7 @@ namespace Interface_Actualiza_Inventario
                             // match gets its own entry with the same quantity.
                             while (rdro.Read())
                             {
-                                artprod.Add(rdro.GetString(0).ToString());
+                                artprod.Add(rdro.GetString(0));
                                 arstock_status.Add((ardisp[m] > 0) ? "instock" : "outofstock");
                                 ardisp2.Add(ardisp[m]);
                                 j++;
